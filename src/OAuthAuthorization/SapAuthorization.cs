@@ -160,6 +160,55 @@ namespace OAuth.Authorization
             }
         }
 
+        public static string RefreshSapOauthTokenForLoggedOnUser(string storedToken)
+        {
+            if (!SapConfiguration.IsInitialized)
+                throw new Model.SecurityException(Constants.SapConfigurationInitilizationExceptionMessage);
+
+            if (string.IsNullOrEmpty(storedToken))
+            {
+                throw new Model.SecurityException("SapAuthorization.RefreshSapOauthTokenForLoggedOnUser is failed, storedToken is null or empty");
+            }
+
+            var client = new WebClient();
+
+            try
+            {
+                var uri = new Uri(GetSapTokenServiceUrl);
+                var parameters = new NameValueCollection
+                {
+                    { "grant_type", "refresh_token" },
+                    { "refresh_token", (string)Utility.DeserializeJsonToDictionary(storedToken)["refresh_token"] }
+                };
+
+                client.Headers.Add("Content-type", "application/x-www-form-urlencoded");
+                client.Credentials = new NetworkCredential(SapConfiguration.SapClientId, SapConfiguration.SapSecretKey);
+
+                var bytes = client.UploadValues(uri, "POST", parameters);
+                var jasonResponse = Encoding.UTF8.GetString(bytes);
+
+                return AddExpiryTimeToJwt(jasonResponse);
+            }
+            catch (Exception ex)
+            {
+                var additionalInfo = $" additionalInfo : [GetSapTokenServiceUrl : {GetSapTokenServiceUrl}, SapClientId : {SapConfiguration.SapClientId}]";
+                throw new Model.SecurityException($"SapAuthorization.RefreshSapOauthTokenForLoggedOnUser is failed, {additionalInfo}", ex);
+            }
+            finally
+            {
+                client.Dispose();
+            }
+        }
+
+        /// <summary>
+        /// A saml2-bearer token has no refresh token: a new one is fetched and kept for the process identity.
+        /// </summary>
+        public static string RefreshSapOAuthTokenForProcessIdentity(string currentToken)
+        {
+            SapOauthTokenForProcessIdentity = Task.Run(async () => await GetSapOAuthTokenForProcessIdentityAsync()).Result;
+            return SapOauthTokenForProcessIdentity;
+        }
+
         /// <summary>
         /// Gets SAP oAuth Token for ProcessIdentity - requrest cycle
         /// 1. User get sign in UI by SAP OAuth service;

@@ -222,7 +222,7 @@ namespace OAuth.Authorization
             try
             {
                 var exeLocation = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-                var sw = new StreamWriter(exeLocation + "\\Log.txt", append);
+                var sw = new StreamWriter(Path.Combine(exeLocation, "Log.txt"), append);
                 sw.WriteLine(msg);
                 sw.Close();
             }

@@ -4,9 +4,9 @@ using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.Collections.Specialized;
 using System.Configuration;
-using System.IdentityModel.Selectors;
+using System.IdentityModel.Tokens.Jwt;
 using System.IdentityModel.Tokens;
-using System.IdentityModel.Tokens;
+using Microsoft.IdentityModel.Tokens;
 using System.Net;
 using System.Net.Http;
 using System.Security.Cryptography.X509Certificates;
@@ -206,7 +206,7 @@ namespace OAuth.Authorization
                new TokenValidationParameters
                {
                    ValidateIssuerSigningKey = true,
-                   IssuerSigningKey = new X509SigningCredentials(certCollection[0]).SigningKey,
+                   IssuerSigningKey = new X509SigningCredentials(certCollection[0]).Key,
                    ValidateLifetime = true,
                    ValidateAudience = true,
                    ValidAudiences = validAudiences,
