@@ -2,6 +2,7 @@ using System;
 using System.IdentityModel.Tokens.Jwt;
 using System.Net;
 using System.Security.Cryptography.X509Certificates;
+using System.Threading.Tasks;
 using Microsoft.IdentityModel.Tokens;
 using OAuth.Authorization.Model;
 using Xunit;
@@ -19,10 +20,10 @@ namespace OAuth.Authorization.Tests
         private static string Access(string json) => (string)Utility.DeserializeJsonToDictionary(json)["access_token"];
 
         [Fact]
-        public void WinAppUser_GetsAdfsTokenByAuthCode_ThatValidatesAndReads()
+        public async Task WinAppUser_GetsAdfsTokenByAuthCode_ThatValidatesAndReads()
         {
             var token = AuthorizationManager.GetAdfsOAuthJwtAccessTokenForWinAppUserUsingAuthCode();
-            var tokenAsync = AuthorizationManager.GetAdfsOAuthJwtAccessTokenForWinAppUserUsingAuthCodeAsync().Result;
+            var tokenAsync = await AuthorizationManager.GetAdfsOAuthJwtAccessTokenForWinAppUserUsingAuthCodeAsync();
 
             Assert.True(AuthorizationManager.ValidateWinAppToken(token));
             Assert.True(AuthorizationManager.ValidateWinAppToken(tokenAsync));
