@@ -488,7 +488,7 @@ namespace OAuth.Authorization
                         <o:Security s:mustUnderstand=""1"" xmlns:o=""http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd"" >
                             <o:UsernameToken>
                                 <o:Username>{{0}}</o:Username>
-                                <o:password Type=""http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-username-token-profile-1.0#PasswordText"">{{1}}</o:password>
+                                <o:Password Type=""http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-username-token-profile-1.0#PasswordText"">{{1}}</o:Password>
                             </o:UsernameToken>
                         </o:Security>
                     </s:Header>
