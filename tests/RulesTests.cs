@@ -18,6 +18,8 @@ namespace OAuth.Authorization.Tests
             var encrypted = Utility.Encrypt("token.payload", "key-one");
             Assert.Equal("token.payload", Utility.Decrypt(encrypted, "key-one"));
             Assert.Throws<System.Security.SecurityException>(() => Utility.Decrypt(encrypted, "key-two"));
+            Assert.NotEqual(encrypted, Utility.Encrypt("token.payload", "key-one"));
+            Assert.Equal("Müller-Straße", Utility.Decrypt(Utility.Encrypt("Müller-Straße", "key-one"), "key-one"));
 
             Assert.Equal("<a> x </a>", Utility.DecodeFromBase64(Utility.EncodeToBase64("<a> x </a>")));
             Assert.Equal("<a><b>1</b><c /></a>", Utility.LinearizeXml("<?xml version=\"1.0\"?>\n<a>\n  <b>1</b>\n  <c/>\n</a>"));

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.IsolatedStorage;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Security;
@@ -128,8 +129,8 @@ namespace OAuth.Authorization
         }
 
         /// <summary>
-        /// Simple Symmetric key base encryption via TripleDES.
-        /// Method returns a base 64 encoded string of the input data string
+        /// Simple Symmetric key base encryption via AES, with a salted PBKDF2 key and an HMAC.
+        /// Method returns a base 64 encoded string of the salt, IV, encrypted data and HMAC
         /// </summary>
         /// <returns></returns>
         public static string Encrypt(string dataToEncrypt, string encryptionKey)
@@ -144,20 +145,19 @@ namespace OAuth.Authorization
                 throw new SecurityException("Utility.Encrypt is failed, encryptionKey string is null or empty");
             }
             
-            var tripleDesService = new TripleDESCryptoServiceProvider();
-            var cryptoMd5HashProvider = new MD5CryptoServiceProvider();
+            var aesService = Aes.Create();
+            var keyDerivation = new Rfc2898DeriveBytes(encryptionKey, 16, 10000, HashAlgorithmName.SHA256);
 
             try
             {
-                var keyHash = cryptoMd5HashProvider.ComputeHash(Encoding.ASCII.GetBytes(encryptionKey));
+                aesService.Key = keyDerivation.GetBytes(32);
+                aesService.Mode = CipherMode.CBC;
 
-                tripleDesService.Key = keyHash;
-                tripleDesService.Mode = CipherMode.ECB;
+                var inputData = Encoding.UTF8.GetBytes(dataToEncrypt);
 
-                var inputData = Encoding.ASCII.GetBytes(dataToEncrypt);
-
-                var transformData = tripleDesService.CreateEncryptor().TransformFinalBlock(inputData, 0, inputData.Length);
-                var result = Convert.ToBase64String(transformData);
+                var transformData = aesService.CreateEncryptor().TransformFinalBlock(inputData, 0, inputData.Length);
+                var message = keyDerivation.Salt.Concat(aesService.IV).Concat(transformData).ToArray();
+                var result = Convert.ToBase64String(message.Concat(new HMACSHA256(keyDerivation.GetBytes(32)).ComputeHash(message)).ToArray());
 
                 return result;
             }
@@ -167,14 +167,14 @@ namespace OAuth.Authorization
             }
             finally
             {
-                cryptoMd5HashProvider.Dispose();
-                tripleDesService.Dispose();
+                keyDerivation.Dispose();
+                aesService.Dispose();
             }
         }
 
         /// <summary>
-        /// Simple Symmetric key base des encrytion
-        /// Method expects a base64 encoded input data string
+        /// Simple Symmetric key base AES decryption
+        /// Method expects a base64 encoded input data string from Encrypt
         /// </summary>
         /// <returns></returns>
         public static string Decrypt(string encryptedData, string encryptionKey)
@@ -189,20 +189,26 @@ namespace OAuth.Authorization
                 throw new SecurityException("Utility.Encrypt is failed, encryptionKey string is null or empty");
             }
 
-            var tripleDesService = new TripleDESCryptoServiceProvider();
-            var cryptoMd5HashProvider = new MD5CryptoServiceProvider();
+            var aesService = Aes.Create();
+            Rfc2898DeriveBytes keyDerivation = null;
 
             try
             {
-                var keyHash = cryptoMd5HashProvider.ComputeHash(Encoding.ASCII.GetBytes(encryptionKey));
-
-                tripleDesService.Key = keyHash;
-                tripleDesService.Mode = CipherMode.ECB;
-
                 var inputData = Convert.FromBase64String(encryptedData);
+                keyDerivation = new Rfc2898DeriveBytes(encryptionKey, inputData.Take(16).ToArray(), 10000, HashAlgorithmName.SHA256);
 
-                var transformData = tripleDesService.CreateDecryptor().TransformFinalBlock(inputData, 0, inputData.Length);
-                var result = Encoding.ASCII.GetString(transformData);
+                aesService.Key = keyDerivation.GetBytes(32);
+                aesService.Mode = CipherMode.CBC;
+                aesService.IV = inputData.Skip(16).Take(16).ToArray();
+
+                var message = inputData.Take(inputData.Length - 32).ToArray();
+                if (!new HMACSHA256(keyDerivation.GetBytes(32)).ComputeHash(message).SequenceEqual(inputData.Skip(message.Length)))
+                {
+                    throw new CryptographicException("the data is changed or the key is wrong");
+                }
+
+                var transformData = aesService.CreateDecryptor().TransformFinalBlock(inputData, 32, message.Length - 32);
+                var result = Encoding.UTF8.GetString(transformData);
 
                 return result;
             }
@@ -212,8 +218,8 @@ namespace OAuth.Authorization
             }
             finally
             {
-                cryptoMd5HashProvider.Dispose();
-                tripleDesService.Dispose();
+                keyDerivation?.Dispose();
+                aesService.Dispose();
             }
         }
 
