@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
-using System.Collections.Specialized;
 using System.Configuration;
 using System.IdentityModel.Tokens.Jwt;
 using System.IdentityModel.Tokens;
@@ -255,9 +254,9 @@ namespace OAuth.Authorization
                 throw new SecurityException("AdfsAuthorization.GetAdfsOAuthJwtForWinAppUserUsingAuthCodeAsync is failed, authCode is null or empty.");
             }
 
-            var jasonWebToken = GetAdfsOAuthTokenByAuthCode(authCode);
+            var jsonWebToken = GetAdfsOAuthTokenByAuthCode(authCode);
 
-            return jasonWebToken;
+            return jsonWebToken;
         }
 
         public static string GetAdfsOAuthJwtForWinAppUserUsingAuthCode()
@@ -269,9 +268,9 @@ namespace OAuth.Authorization
                 throw new SecurityException("AdfsAuthorization.GetAdfsOAuthJwtForWinAppUserUsingAuthCode is failed, authCode is null or empty.");
             }
 
-            var jasonWebToken = GetAdfsOAuthTokenByAuthCode(authCode);
+            var jsonWebToken = GetAdfsOAuthTokenByAuthCode(authCode);
 
-            return jasonWebToken;
+            return jsonWebToken;
         }
 
         private static async Task<string> GetAuthCodeForWinAppUserAsync()
@@ -338,7 +337,7 @@ namespace OAuth.Authorization
                 do
                 {
                     var result = Client.GetAsync(authUrl).Result;
-                    var resultContent = result.Content.ReadAsStringAsync().Result;
+                    result.Content.ReadAsStringAsync().Wait();
                     if (result.Headers.TryGetValues("location", out var values))
                     {
                         foreach (var s in values)

@@ -120,13 +120,7 @@ namespace OAuth.Authorization
 
         public static string GetSapOAuthJwtForProcessIdentity()
         {
-            var jwt = Task.Run(async () =>
-            {
-                var token = await GetSapOAuthJwtForProcessIdentityAsync();
-                return token;
-            });
-            
-            return jwt.Result;
+            return Task.Run(async () => await GetSapOAuthJwtForProcessIdentityAsync()).Result;
         }
 
         public static string GetSapOAuthAccessTokenForProcessIdentity()
@@ -168,9 +162,9 @@ namespace OAuth.Authorization
                 AdfsConfiguration.ValidateAudiencePrefix + AdfsConfiguration.Resource,
                 AdfsConfiguration.TokenIssuer);
 
-                var patsToken = authorizeDecodedToken.ToString().Split(new[] { '.' }, 2)[1];
+                var tokenPayload = authorizeDecodedToken.ToString().Split(new[] { '.' }, 2)[1];
 
-                var claims = Utility.DeserializeJsonToDictionary(patsToken);
+                var claims = Utility.DeserializeJsonToDictionary(tokenPayload);
 
                 string userPrincipalName = claims["upn"]
                     .ToString();
@@ -179,9 +173,7 @@ namespace OAuth.Authorization
 
                 customIdentity.SetCookies(userPrincipalName, accessToken, sapToken);
 
-                var urlReferrer = AdfsConfiguration.RedirectUri;
-
-                HttpContext.Current.Response.Redirect(urlReferrer);
+                HttpContext.Current.Response.Redirect(AdfsConfiguration.RedirectUri);
             }
             else
             {

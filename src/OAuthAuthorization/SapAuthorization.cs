@@ -145,9 +145,9 @@ namespace OAuth.Authorization
                 client.Credentials = new NetworkCredential(SapConfiguration.SapClientId, SapConfiguration.SapSecretKey);
                 
                 var bytes = client.UploadValues(uri, "POST", parameters);
-                var jasonResponse = Encoding.UTF8.GetString(bytes);
+                var jsonResponse = Encoding.UTF8.GetString(bytes);
 
-                return jasonResponse;
+                return jsonResponse;
             }
             catch (Exception ex)
             {
@@ -185,9 +185,9 @@ namespace OAuth.Authorization
                 client.Credentials = new NetworkCredential(SapConfiguration.SapClientId, SapConfiguration.SapSecretKey);
 
                 var bytes = client.UploadValues(uri, "POST", parameters);
-                var jasonResponse = Encoding.UTF8.GetString(bytes);
+                var jsonResponse = Encoding.UTF8.GetString(bytes);
 
-                return AddExpiryTimeToJwt(jasonResponse);
+                return AddExpiryTimeToJwt(jsonResponse);
             }
             catch (Exception ex)
             {
@@ -216,7 +216,7 @@ namespace OAuth.Authorization
         /// 3. Sign in via Windows or Forms authentication;
         /// 4. ADFS Server sent back samlResonse to Relying Part server;
         /// 5. Exchange SAML XML message to OAuth token from SAP server;
-        /// 6. SAP server post back jasonWebToken.
+        /// 6. SAP server post back jsonWebToken.
         /// Get access for process identity user
         /// </summary>
         /// <returns></returns>
@@ -230,9 +230,9 @@ namespace OAuth.Authorization
             }
 
             var samlResponse = Utility.DecodeFromBase64(encodedSamlResponse, true);
-            var jasonWebToken = GetSapOauthJwTokenFromSamlResponse(samlResponse);
+            var jsonWebToken = GetSapOauthJwTokenFromSamlResponse(samlResponse);
 
-            return jasonWebToken;
+            return jsonWebToken;
         }
 
         public static bool ValidateSapOAuthToken(string jwt)
@@ -315,16 +315,16 @@ namespace OAuth.Authorization
             var assertion = ExtractAssertionFromSamlResponse(samlResponse);
             var linearizeAssertion = Utility.LinearizeXml(assertion);
             var encodedAssertion = Utility.EncodeToBase64(linearizeAssertion);
-            var jasonWebToken = GetSapOAuthTokenUsingSamlAssertion(encodedAssertion);
+            var jsonWebToken = GetSapOAuthTokenUsingSamlAssertion(encodedAssertion);
 
-            if (string.IsNullOrEmpty(jasonWebToken))
+            if (string.IsNullOrEmpty(jsonWebToken))
             {
                 throw new Model.SecurityException("SapAuthorization.GetSapOauthJwTokenFromSamlResponse is failed, jasonWebToken is null or empty");
             }
 
-            jasonWebToken = AddExpiryTimeToJwt(jasonWebToken);
+            jsonWebToken = AddExpiryTimeToJwt(jsonWebToken);
 
-            return jasonWebToken;
+            return jsonWebToken;
         }
 
         private static string ExtractAssertionFromSamlResponse(string samlResponse)
@@ -358,7 +358,7 @@ namespace OAuth.Authorization
             if (!SapConfiguration.IsInitialized)
                 throw new Model.SecurityException(Constants.SapConfigurationInitilizationExceptionMessage);
 
-            string jasonResponse;
+            string jsonResponse;
 
             using (var client = new WebClient())
             {
@@ -377,7 +377,7 @@ namespace OAuth.Authorization
                 try
                 {
                     var bytes = client.UploadValues(uri, "POST", parameters);
-                    jasonResponse = Encoding.UTF8.GetString(bytes);
+                    jsonResponse = Encoding.UTF8.GetString(bytes);
                 }
                 catch (Exception ex)
                 {
@@ -386,7 +386,7 @@ namespace OAuth.Authorization
                 }
             }
 
-            return jasonResponse;
+            return jsonResponse;
         }
 
         public static string AddExpiryTimeToJwt(string jwt)
@@ -423,15 +423,15 @@ namespace OAuth.Authorization
         /// <returns></returns>
         public static string GetSAPOAuthJwTokenForGenericSapUser(string sapGenericUserId, string sapGenericUserPassword)
         {
-            var jasonWebToken = "";
+            var jsonWebToken = "";
             var genericUserSamlResponse = GetSamlResponseForGenericSapUser(sapGenericUserId, sapGenericUserPassword);
 
             if (genericUserSamlResponse != null)
             {
-                jasonWebToken = GetSapOauthJwTokenFromSamlResponse(genericUserSamlResponse);
+                jsonWebToken = GetSapOauthJwTokenFromSamlResponse(genericUserSamlResponse);
             }
             
-            return jasonWebToken;
+            return jsonWebToken;
         }
 
         /// <summary>
